@@ -1,4 +1,5 @@
 using dRBACs.Client.Iam;
+using dRBACs.Client.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
@@ -38,6 +39,8 @@ public static class IamServiceCollectionExtensions
 
         services.AddHttpClient<IIamUserInfoClient, IamUserInfoClient>();
         services.AddScoped<IamClaimsMapper>();
+        services.AddScoped<IUserContext, UserContext>();
+        services.AddHttpContextAccessor();
 
         if (options.EmployeeDirectory.Enabled)
         {
