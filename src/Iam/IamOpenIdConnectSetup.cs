@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 
@@ -97,7 +98,7 @@ public static class IamOpenIdConnectSetup
         };
 
         oidc.TokenValidationParameters.ValidateIssuerSigningKey = false;
-        oidc.TokenValidationParameters.SignatureValidator = static (token, _) => new JwtSecurityToken(token);
+        oidc.TokenValidationParameters.SignatureValidator = static (token, _) => new JsonWebToken(token);
     }
 
     private static void ConfigureApiFriendlyChallenges(OpenIdConnectOptions oidc, IamAuthenticationOptions iam)
