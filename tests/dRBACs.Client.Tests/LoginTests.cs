@@ -1,6 +1,8 @@
 using System.Net;
 using System.Security.Claims;
 using dRBACs.Client.Iam;
+using dRBACs.Client.Security;
+using Microsoft.AspNetCore.Http;
 
 namespace dRBACs.Client.Tests;
 
@@ -77,6 +79,14 @@ public class LoginTests : WithStubs
         Assert.Equal("laura.bianchi@example.it", me.Email);
         Assert.True(me.IsKeeper);
         Assert.False(me.IsAdmin);
+    }
+
+    [Fact]
+    public void User_context_without_a_signed_in_user_has_no_id_name_fiscal_code_or_email()
+    {
+        var user = new UserContext(new HttpContextAccessor { HttpContext = new DefaultHttpContext() });
+
+        Assert.Equal(new string?[] { null, null, null, null }, new[] { user.UserId, user.Nome, user.CodiceFiscale, user.Email });
     }
 
     [Fact]

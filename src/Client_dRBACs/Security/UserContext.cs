@@ -20,21 +20,17 @@ public class UserContext : IUserContext
 
     public string? UserId =>
         Principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value
-        ?? Principal?.FindFirst("sub")?.Value      // fallback OIDC
-        ?? "dev-user";                              // ambiente local-dev
+        ?? Principal?.FindFirst("sub")?.Value;     // fallback OIDC
 
     public string? Nome =>
         Principal?.FindFirst(ClaimTypes.Name)?.Value
-        ?? Principal?.FindFirst("name")?.Value
-        ?? "Sviluppatore";                          // ambiente local-dev
+        ?? Principal?.FindFirst("name")?.Value;
 
-    public string? CodiceFiscale => FiscalCodeClaims.Resolve(Principal)
-        ?? "Nessun codice fiscale fornito";         // ambiente local-dev
+    public string? CodiceFiscale => FiscalCodeClaims.Resolve(Principal);
 
     public string? Email =>
         Principal?.FindFirst(ClaimTypes.Email)?.Value
-        ?? Principal?.FindFirst("email")?.Value
-        ?? "dev@example.com";                       // ambiente local-dev
+        ?? Principal?.FindFirst("email")?.Value;
 
     public string? TipoUtente
     {
