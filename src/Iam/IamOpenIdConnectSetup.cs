@@ -80,11 +80,9 @@ public static class IamOpenIdConnectSetup
         if (mode == IamValidationMode.Strict) return;
 
         oidc.ProtocolValidator.RequireNonce = false;
-        // Il nonce dell'id_token viene accettato così com'è.
-        oidc.ProtocolValidator.IdTokenValidator = static (jwt, context) =>
-        {
-            context.Nonce = jwt.Payload.Nonce;
-        };
+        // Nonce non richiesto: se l'id_token ne porta uno, deve essere quello emesso da questo
+        // client (cookie della richiesta). I claim obbligatori dell'id_token non sono verificati.
+        oidc.ProtocolValidator.IdTokenValidator = static (_, _) => { };
 
         oidc.TokenValidationParameters.ValidateIssuer = false;
         if (mode == IamValidationMode.Discovery) return;

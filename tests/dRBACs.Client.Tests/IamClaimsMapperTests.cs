@@ -1,3 +1,4 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -31,6 +32,20 @@ public class IamClaimsMapperTests
         var mapper = new IamClaimsMapper(new UserInfo(userInfo), Array.Empty<IIamClaimsAugmenter>(), Options.Create(options), NullLogger<IamClaimsMapper>.Instance);
         await mapper.MapAsync(context);
         return context;
+    }
+
+    [Fact]
+    public void Outside_Strict_an_id_token_nonce_that_this_client_did_not_issue_is_refused()
+    {
+        var oidc = new OpenIdConnectOptions();
+        IamOpenIdConnectSetup.ConfigureOpenIdConnect(oidc, new IamAuthenticationOptions { ValidationMode = IamValidationMode.Discovery });
+        var response = new OpenIdConnectProtocolValidationContext
+        {
+            ProtocolMessage = new OpenIdConnectMessage { IdToken = "id", AccessToken = "access" },
+            ValidatedIdToken = new JwtSecurityToken(claims: new[] { new Claim("nonce", "di-un-altro-login") }),
+        };
+
+        Assert.Throws<OpenIdConnectProtocolInvalidNonceException>(() => oidc.ProtocolValidator.ValidateTokenResponse(response));
     }
 
     [Fact]
