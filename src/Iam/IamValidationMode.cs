@@ -8,7 +8,10 @@ public enum IamValidationMode
     /// <summary>Validazione completa: metadati di discovery, issuer, firma e nonce.</summary>
     Strict,
 
-    /// <summary>Metadati e chiavi dalla discovery, senza controllo di issuer e nonce.</summary>
+    /// <summary>
+    /// Metadati e chiavi dalla discovery, senza controllo di issuer; il nonce non è richiesto e un
+    /// id_token che ne porta uno non emesso da questo client è rifiutato.
+    /// </summary>
     Discovery,
 
     /// <summary>
