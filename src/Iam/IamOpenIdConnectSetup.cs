@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 
@@ -94,8 +94,8 @@ public static class IamOpenIdConnectSetup
             EndSessionEndpoint = Combine(oidc.Authority, EndSessionPath),
         };
 
-        oidc.TokenValidationParameters.ValidateIssuerSigningKey = false;
-        oidc.TokenValidationParameters.SignatureValidator = static (token, _) => new JsonWebToken(token);
+        // La firma dell'id_token resta verificata con le chiavi pubblicate dal provider.
+        oidc.ConfigurationManager = new FixedEndpointsConfigurationManager(oidc);
     }
 
     private static void ConfigureApiFriendlyChallenges(OpenIdConnectOptions oidc, IamAuthenticationOptions iam)
@@ -178,6 +178,26 @@ public static class IamOpenIdConnectSetup
 
     private static string Combine(string authority, string path)
         => authority.TrimEnd('/') + path;
+
+    // Endpoint fissi di oidc.Configuration; chiavi di firma dal documento di discovery del
+    // provider, letto con il backchannel dello schema e aggiornato come in modalità Discovery.
+    private sealed class FixedEndpointsConfigurationManager(OpenIdConnectOptions oidc) : IConfigurationManager<OpenIdConnectConfiguration>
+    {
+        private readonly Lazy<ConfigurationManager<OpenIdConnectConfiguration>> _discovery = new(() => new(
+            Combine(oidc.Authority!, "/.well-known/openid-configuration"), new OpenIdConnectConfigurationRetriever(),
+            new HttpDocumentRetriever(oidc.Backchannel) { RequireHttps = oidc.RequireHttpsMetadata }));
+
+        public async Task<OpenIdConnectConfiguration> GetConfigurationAsync(CancellationToken cancel)
+        {
+            var configuration = await _discovery.Value.GetConfigurationAsync(cancel).ConfigureAwait(false);
+            configuration.AuthorizationEndpoint = oidc.Configuration!.AuthorizationEndpoint;
+            configuration.TokenEndpoint = oidc.Configuration.TokenEndpoint;
+            configuration.EndSessionEndpoint = oidc.Configuration.EndSessionEndpoint;
+            return configuration;
+        }
+
+        public void RequestRefresh() => _discovery.Value.RequestRefresh();
+    }
 
     // Nonce casuali da 32 byte senza il timestamp iniziale atteso dal validator
     // di default: basta l'unicità.

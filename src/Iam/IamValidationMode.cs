@@ -15,8 +15,8 @@ public enum IamValidationMode
     Discovery,
 
     /// <summary>
-    /// Endpoint fissi del profilo spid-oidc-iam, senza discovery né controllo di firma, issuer
-    /// e nonce. Solo per IAM che non pubblicano metadati utilizzabili.
+    /// Endpoint fissi del profilo spid-oidc-iam, senza controllo di issuer; nonce come in Discovery.
+    /// La firma resta verificata con le chiavi del jwks_uri della discovery del provider.
     /// </summary>
     Relaxed,
 }

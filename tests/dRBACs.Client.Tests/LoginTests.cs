@@ -26,8 +26,10 @@ public class LoginTests : WithStubs
     [InlineData("Relaxed")]
     public async Task Login_maps_the_IAM_profile_in_every_validation_mode(string mode)
     {
-        var me = await (await SignedInAsync("spid-rossi", mode)).MeAsync();
+        var browser = await SignedInAsync("spid-rossi", mode);
+        var me = await browser.MeAsync();
 
+        Assert.True(browser.Outgoing.Count("/jwks") > 0, "la firma dell'id_token va verificata con le chiavi dell'IAM");
         Assert.Contains($"{ClaimTypes.SerialNumber}={Rossi}", me.Claims);
         Assert.Contains($"{ClaimTypes.GivenName}=Mario", me.Claims);
         Assert.Contains("spid:pec=mario.rossi@pec.example.it", me.Claims);

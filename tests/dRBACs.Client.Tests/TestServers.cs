@@ -99,8 +99,9 @@ internal static class TestServers
         var iam = builder.Services.AddIamAuthentication(Settings(("Iam:ValidationMode", mode)));
         configure?.Invoke(iam);
         builder.Services.AddAuthorization();
-        builder.Services.RouteTo(Forwarding(stubs));
-        builder.Services.Configure<OpenIdConnectOptions>("oidc", o => o.BackchannelHttpHandler = stubs.GetTestServer().CreateHandler());
+        var outgoing = Forwarding(stubs);
+        builder.Services.AddSingleton(outgoing).RouteTo(outgoing);
+        builder.Services.Configure<OpenIdConnectOptions>("oidc", o => o.BackchannelHttpHandler = outgoing);
 
         var app = builder.Build();
         app.UseAuthentication();
@@ -123,6 +124,9 @@ internal sealed record UserView(string? CodiceFiscale, string? Email, bool IsAdm
 /// <summary>Un browser minimo: segue a mano i passi del login e tiene i cookie.</summary>
 internal sealed class Browser(WebApplication app, WebApplication stubs)
 {
+    /// <summary>Le richieste dell'applicazione verso gli stand-in, backchannel OIDC compreso.</summary>
+    public FakeHandler Outgoing => app.Services.GetRequiredService<FakeHandler>();
+
     private readonly CookieContainer _jar = new();
     private readonly HttpClient _app = app.GetTestServer().CreateClient();
     private readonly HttpClient _stubs = stubs.GetTestServer().CreateClient();
