@@ -45,7 +45,7 @@ public sealed class IamUserProfile
         {
             try
             {
-                spidData = JsonSerializer.Deserialize<SpidUserData>(userInfo.UserData!);
+                spidData = JsonSerializer.Deserialize<SpidUserData>(userInfo.UserData);
             }
             catch (JsonException exception)
             {

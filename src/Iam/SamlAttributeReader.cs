@@ -12,7 +12,7 @@ public static class SamlAttributeReader
 
         try
         {
-            var value = rawResponse!;
+            var value = rawResponse;
             var commaIndex = value.IndexOf(',');
             if (value.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && commaIndex >= 0)
                 value = value[(commaIndex + 1)..];

@@ -78,7 +78,7 @@ public class EmployeeDirectoryClient : IEmployeeDirectoryClient
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
         if (!string.IsNullOrWhiteSpace(_options.ApiKey) && !string.IsNullOrWhiteSpace(_options.ApiKeyHeader))
-            request.Headers.TryAddWithoutValidation(_options.ApiKeyHeader!, _options.ApiKey);
+            request.Headers.TryAddWithoutValidation(_options.ApiKeyHeader, _options.ApiKey);
 
         return request;
     }

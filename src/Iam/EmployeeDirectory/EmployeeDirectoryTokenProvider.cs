@@ -171,8 +171,8 @@ public class EmployeeDirectoryTokenProvider : IEmployeeDirectoryTokenProvider, I
                     "Token dell'anagrafica rinnovato, scade il {ExpiresAt:o}.", token.ExpiresAt.Value);
             }
 
-            var scheme = string.IsNullOrWhiteSpace(token.TokenType) ? "Bearer" : token.TokenType!.Trim();
-            return new CachedDirectoryToken(token.Token!.Trim(), scheme, token.ExpiresAt);
+            var scheme = string.IsNullOrWhiteSpace(token.TokenType) ? "Bearer" : token.TokenType.Trim();
+            return new CachedDirectoryToken(token.Token.Trim(), scheme, token.ExpiresAt);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -73,7 +73,7 @@ public class EmployeeUsernameClaimsTransformation : IClaimsTransformation
 
         try
         {
-            return await TransformCoreAsync(principal, fiscalCode!).ConfigureAwait(false);
+            return await TransformCoreAsync(principal, fiscalCode).ConfigureAwait(false);
         }
         finally
         {
