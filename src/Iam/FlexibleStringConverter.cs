@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -18,8 +19,8 @@ public class FlexibleStringConverter : JsonConverter<string?>
                 return reader.GetString();
             case JsonTokenType.Number:
                 return reader.TryGetInt64(out var n)
-                    ? n.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                    : reader.GetDouble().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    ? n.ToString(CultureInfo.InvariantCulture)
+                    : reader.GetDouble().ToString(CultureInfo.InvariantCulture);
             case JsonTokenType.True:
                 return "true";
             case JsonTokenType.False:

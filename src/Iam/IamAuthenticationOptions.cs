@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using dRBACs.Client.Iam.EmployeeDirectory;
 
 namespace dRBACs.Client.Iam;
 
@@ -50,7 +51,7 @@ public class IamAuthenticationOptions
     /// Configurazione della rubrica dei dipendenti, usata per risolvere l'utente autenticato a
     /// partire dal suo codice fiscale.
     /// </summary>
-    public dRBACs.Client.Iam.EmployeeDirectory.EmployeeDirectoryOptions EmployeeDirectory { get; set; } = new();
+    public EmployeeDirectoryOptions EmployeeDirectory { get; set; } = new();
 
     /// <summary>Valore di <c>MapInboundClaims</c> del gestore OpenID Connect.</summary>
     public bool MapInboundClaims { get; set; } = false;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace dRBACs.Client.Iam;
@@ -101,6 +102,6 @@ public class SpidPhysicalId
     public DateTime? ExpirationDate => ParseDate(RawExpirationDate);
 
     private static DateTime? ParseDate(string? raw)
-        => DateTime.TryParseExact(raw, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.None, out var date) ? date : null;
+        => DateTime.TryParseExact(raw, "yyyy-MM-dd", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var date) ? date : null;
 }

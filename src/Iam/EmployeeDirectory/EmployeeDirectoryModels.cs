@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace dRBACs.Client.Iam.EmployeeDirectory;
@@ -163,8 +164,8 @@ public class EmployeeDto
     /// campo mancante o valore non numerico (nessuna eccezione al punto di lettura).
     /// </summary>
     public static DateTimeOffset? ParseEpoch(string? value)
-        => long.TryParse(value, System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out var seconds)
+        => long.TryParse(value, NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out var seconds)
             ? DateTimeOffset.FromUnixTimeSeconds(seconds)
             : null;
 }

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -8,22 +9,22 @@ namespace dRBACs.Client.Iam.EmployeeDirectory;
 
 public class EmployeeDirectoryTokenResponse
 {
-    [System.Text.Json.Serialization.JsonPropertyName("token")]
+    [JsonPropertyName("token")]
     public string? Token { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("expires_at")]
+    [JsonPropertyName("expires_at")]
     public DateTimeOffset? ExpiresAt { get; set; }
 
     /// <summary>
     /// Il tipo del token, mai presunto dal nome: se assente si ripiega su Bearer.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("token_type")]
+    [JsonPropertyName("token_type")]
     public string? TokenType { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("token_kind")]
+    [JsonPropertyName("token_kind")]
     public string? TokenKind { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("client_id")]
+    [JsonPropertyName("client_id")]
     public string? ClientId { get; set; }
 }
 

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using dRBACs.Client.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -54,7 +55,7 @@ public class EmployeeUsernameClaimsTransformation : IClaimsTransformation
             return principal;
         }
 
-        var fiscalCode = Security.FiscalCodeClaims.Resolve(principal);
+        var fiscalCode = FiscalCodeClaims.Resolve(principal);
         if (string.IsNullOrWhiteSpace(fiscalCode))
         {
             return principal;
