@@ -11,7 +11,7 @@ public class RbacClient : IRbacClient
 {
     private readonly HttpClient _http;
     private readonly ILogger<RbacClient> _logger;
-    private readonly IRbacRoleCache? _cache;
+    private readonly IRbacRoleCache? _roleCache;
     private readonly IRbacPermissionCache? _permissionCache;
 
     public RbacClient(HttpClient http,
@@ -21,7 +21,7 @@ public class RbacClient : IRbacClient
     {
         _http = http;
         _logger = logger;
-        _cache = cache;
+        _roleCache = cache;
         _permissionCache = permissionCache;
     }
 
@@ -36,11 +36,11 @@ public class RbacClient : IRbacClient
 
     // POST /api/user-roles/{cf}/roles/{roleId}
     public Task<RbacResult<bool>> AddRoleToUserAsync(string cf, string roleId, string? accessToken = null, CancellationToken ct = default)
-        => MutateAsync(HttpMethod.Post, cf, $"api/user-roles/{Uri.EscapeDataString(cf)}/roles/{Uri.EscapeDataString(roleId)}", accessToken, ct);
+        => MutateRolesAsync(HttpMethod.Post, cf, $"api/user-roles/{Uri.EscapeDataString(cf)}/roles/{Uri.EscapeDataString(roleId)}", accessToken, ct);
 
     // DELETE /api/user-roles/{cf}/roles/{roleId}
     public Task<RbacResult<bool>> RemoveRoleFromUserAsync(string cf, string roleId, string? accessToken = null, CancellationToken ct = default)
-        => MutateAsync(HttpMethod.Delete, cf, $"api/user-roles/{Uri.EscapeDataString(cf)}/roles/{Uri.EscapeDataString(roleId)}", accessToken, ct);
+        => MutateRolesAsync(HttpMethod.Delete, cf, $"api/user-roles/{Uri.EscapeDataString(cf)}/roles/{Uri.EscapeDataString(roleId)}", accessToken, ct);
 
     // Permission: le letture non sono mai cacheate in questo client; la cache
     // è applicata dal consumer (claims transformation).
@@ -103,12 +103,12 @@ public class RbacClient : IRbacClient
         return result;
     }
 
-    private async Task<RbacResult<bool>> MutateAsync(HttpMethod method, string cf, string uri, string? accessToken, CancellationToken ct)
+    private async Task<RbacResult<bool>> MutateRolesAsync(HttpMethod method, string cf, string uri, string? accessToken, CancellationToken ct)
     {
         var result = await SendAsync(method, uri, accessToken, ct).ConfigureAwait(false);
         if (result.IsSuccess)
         {
-            _cache?.Invalidate(cf);
+            _roleCache?.Invalidate(cf);
         }
         return result;
     }
