@@ -24,12 +24,12 @@ internal sealed class RbacClaimsTransformation : IClaimsTransformation
     {
         var withRoles = await _roles.TransformAsync(principal).ConfigureAwait(false);
 
-        var permsTr = _serviceProvider.GetService<RemotePermissionsClaimsTransformation>();
-        if (permsTr is null)
+        var permissionsTransformation = _serviceProvider.GetService<RemotePermissionsClaimsTransformation>();
+        if (permissionsTransformation is null)
         {
             return withRoles;
         }
 
-        return await permsTr.TransformAsync(withRoles).ConfigureAwait(false);
+        return await permissionsTransformation.TransformAsync(withRoles).ConfigureAwait(false);
     }
 }
