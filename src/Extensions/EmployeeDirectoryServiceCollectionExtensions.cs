@@ -20,7 +20,7 @@ public static class EmployeeDirectoryServiceCollectionExtensions
         IConfiguration configuration,
         Action<EmployeeDirectoryOptions>? configure = null)
     {
-        services.Configure<IamAuthenticationOptions>(configuration.GetSection("Iam"));
+        services.Configure<IamAuthenticationOptions>(configuration.GetSection(IamAuthenticationOptions.SectionName));
         if (configure is not null)
         {
             services.Configure<IamAuthenticationOptions>(o => configure(o.EmployeeDirectory));

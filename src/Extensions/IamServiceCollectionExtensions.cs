@@ -21,7 +21,7 @@ public static class IamServiceCollectionExtensions
         Action<IamAuthenticationOptions>? configure = null)
     {
         var options = new IamAuthenticationOptions();
-        configuration.GetSection("Iam").Bind(options);
+        configuration.GetSection(IamAuthenticationOptions.SectionName).Bind(options);
         configure?.Invoke(options);
 
         services.Configure<IamAuthenticationOptions>(o => CopyTo(options, o));
