@@ -20,7 +20,7 @@ public class IamAuthenticationOptions
     /// <summary>Secret del client OIDC.</summary>
     public string? ClientSecret { get; set; }
 
-    /// <summary>Politica di validazione del certificato TLS dell'IAM.</summary>
+    /// <summary>Quanto a fondo si valida la risposta dell'IAM (vedi <see cref="IamValidationMode"/>).</summary>
     public IamValidationMode ValidationMode { get; set; } = IamValidationMode.Strict;
 
     /// <summary>Ambiti richiesti all'IAM.</summary>
